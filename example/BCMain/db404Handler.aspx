@@ -1,0 +1,1 @@
+<%@ Page Language="C#" %><% Handle404.Handle404Main.Process404Err(Request.QueryString["aspxerrorpath"], Request.ApplicationPath, "Remote: " + Request.UserHostAddress, 1); %>
