@@ -176,24 +176,24 @@ namespace Handle404
         private static string GetStrAfterDblSlash(string URL)
         {
             string ret = "";
-            int slashcount;
-            slashcount = Strings.InStr(URL, "//", CompareMethod.Binary);
-            if (slashcount > 0)
+            int slashPos;
+            slashPos = Strings.InStr(URL, "//", CompareMethod.Binary);
+            if (slashPos > 0)
             {
-                URL = Strings.Mid(URL, slashcount + 2);
-                slashcount = Strings.InStr(URL, "/", CompareMethod.Binary);
-                if (slashcount > 0)
+                URL = Strings.Mid(URL, slashPos + 2);
+                slashPos = Strings.InStr(URL, "/", CompareMethod.Binary);
+                if (slashPos > 0)
                 {
-                    ret = Strings.Mid(URL, slashcount);
+                    ret = Strings.Mid(URL, slashPos);
                 }
             }
             else
             {
                 // There isn't a "//" in the URL String, so we return everything afte the first slash
-                slashcount = Strings.InStr(URL, "/", CompareMethod.Binary);
-                if (slashcount > 0)
+                slashPos = Strings.InStr(URL, "/", CompareMethod.Binary);
+                if (slashPos > 0)
                 {
-                    ret = Strings.Mid(URL, slashcount);
+                    ret = Strings.Mid(URL, slashPos);
                 }
             }
             return ret;
@@ -209,15 +209,15 @@ namespace Handle404
         private static string GetStrUpTo(ref string Data, string MatchChar = "/")
         {
             string ret = "";
-            int slashcount;
-            slashcount = Strings.InStr(Data, MatchChar, CompareMethod.Binary);
-            if (slashcount > 0)
+            int matchPos;
+            matchPos = Strings.InStr(Data, MatchChar, CompareMethod.Binary);
+            if (matchPos > 0)
             {
-                if (slashcount > 1)
+                if (matchPos > 1)
                 {
-                    ret = Strings.Left(Data, slashcount - 1);
+                    ret = Strings.Left(Data, matchPos - 1);
                 }
-                Data = Strings.Mid(Data, slashcount + Strings.Len(MatchChar));
+                Data = Strings.Mid(Data, matchPos + Strings.Len(MatchChar));
             }
             else
             {
